@@ -61,6 +61,26 @@ namespace WFMFormat.Tests
         }
 
         [Fact]
+        public void Job2_ConvertsATraceWithTracerptThenFormatsIt()
+        {
+            var trace = ("my trace.etl", "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n" + Events(Event(7, Message("converted"))));
+
+            Assert.Contains(Line(7, "\tconverted"), Run(new[] { "my trace.etl" }, trace).Report);
+        }
+
+        [Fact]
+        public void Job2_WritesNoReportWhereTracerptLeavesNoDumpfile()
+        {
+            Assert.Null(Run(new[] { "broken.etl" }, ("broken.etl", "not an event trace")).Report);
+        }
+
+        [Fact]
+        public void Job3_ConvertsDumpfileTxtWithoutArgument()
+        {
+            Assert.Contains(Line(7, "\tfrom txt"), Run(new string[0], ("dumpfile.txt", Events(Event(7, Message("from txt"))))).Report);
+        }
+
+        [Fact]
         public void Job4_FormatsDumpfileXmlWithoutArgument()
         {
             Assert.Contains(Line(7, "\tfrom xml"), Run(new string[0], ("dumpfile.xml", Events(Event(7, Message("from xml"))))).Report);
