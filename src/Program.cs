@@ -233,9 +233,8 @@ namespace WFMFormat
                 return PrintFromNonUnicodeByteString(bstring);
             }
 
-            // Output is sized at half the hex length plus two. A zero byte leaves its slot at its
-            // default zero but still advances di, so trailing unused slots decode as NUL
-            // characters.
+            // Output is sized at half the hex length plus two. Zero bytes are skipped without
+            // advancing di, so trailing unused slots decode as NUL characters.
             byte[] data = new byte[bstring.Length / 2 + 2];
             int index = bstring.Length;
             int di = 0;
@@ -254,8 +253,8 @@ namespace WFMFormat
                     if (binaryValue != 0)
                     {
                         data[di] = (byte)binaryValue;
+                        di++;
                     }
-                    di++;
                 }
             }
             return Encoding.UTF8.GetString(data);

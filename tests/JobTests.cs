@@ -116,5 +116,16 @@ namespace WFMFormat.Tests
             Assert.NotEqual("", output);
             Assert.DoesNotContain(Time, report);
         }
+
+        [Fact]
+        public void DecodesUtf16PayloadsWithoutZeroBytesAndSingleBytePayloadsAsAscii()
+        {
+            string[] lines = Lines(Run(new[] { "events.xml" }, ("events.xml", Events(
+                Event(7, "<BinaryEventData>4800690021000000</BinaryEventData>"),
+                Event(8, "<ProcessingEventData><EventPayload>48656C6C6F576F726C64</EventPayload></ProcessingEventData>")))).Report);
+
+            Assert.StartsWith(Line(7, "Hi!\0"), lines[2], StringComparison.Ordinal);
+            Assert.StartsWith(Line(8, "HelloWorld\0"), lines[3], StringComparison.Ordinal);
+        }
     }
 }
