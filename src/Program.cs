@@ -172,10 +172,9 @@ namespace WFMFormat
                     XPathNodeIterator datanode = nav1.Select(expr1);
                     while (datanode.MoveNext())
                     {
-                        // A Data value is printed only when the rendered message exists and does
-                        // not already contain it. Without a Message element, no Data values are
-                        // written at all.
-                        if (message != null && !message.Contains(datanode.Current.Value))
+                        // A Data value is printed unless the rendered message already contains
+                        // it. Without a Message element, every Data value is written.
+                        if (message == null || !message.Contains(datanode.Current.Value))
                         {
                             sb.Append(datanode.Current.Value + ":");
                         }

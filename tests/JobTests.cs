@@ -127,5 +127,15 @@ namespace WFMFormat.Tests
             Assert.StartsWith(Line(7, "Hi!\0"), lines[2], StringComparison.Ordinal);
             Assert.StartsWith(Line(8, "HelloWorld\0"), lines[3], StringComparison.Ordinal);
         }
+
+        [Fact]
+        public void WritesDataValuesThatTheMessageDoesNotShow()
+        {
+            string data = "<EventData><Data Name=\"a\">alpha</Data><Data Name=\"b\">beta</Data></EventData>";
+            string[] lines = Lines(Run(new[] { "events.xml" }, ("events.xml", Events(Event(7, data), Event(8, data + Message("job alpha started"))))).Report);
+
+            Assert.Equal(Line(7, "alpha:beta:"), lines[2]);
+            Assert.Equal(Line(8, "beta:\tjob alpha started"), lines[3]);
+        }
     }
 }
