@@ -44,7 +44,9 @@ namespace WFMFormat.Tests
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             string report = Path.Combine(dir, "WFMTrace.txt");
-            return (output, File.Exists(report) ? File.ReadAllText(report) : null);
+            report = File.Exists(report) ? File.ReadAllText(report) : null;
+            Directory.Delete(dir, true);
+            return (output, report);
         }
 
         static string[] Lines(string report) => report.Split("\r\n");
