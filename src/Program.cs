@@ -23,10 +23,9 @@ namespace WFMFormat
                 string name;
 
                 name = sr.ReadLine();
-                // Only the first line is inspected. Input whose first line lacks "<Events>" is
-                // treated as a binary trace and converted with tracerpt, and a null first line (an
-                // empty file) throws here.
-                if (!name.Contains("<Events>"))
+                // Only the first line is inspected. Input whose first line lacks "<Events>", or an
+                // empty file, is treated as a binary trace and converted with tracerpt.
+                if (name == null || !name.Contains("<Events>"))
                 {
                     Process myProc = new Process();
 
@@ -47,6 +46,7 @@ namespace WFMFormat
                     }
                     else
                     {
+                        sr.Close();
                         return;
                     }
                 }
@@ -95,7 +95,10 @@ namespace WFMFormat
             // from being fetched.
             settings.DtdProcessing = DtdProcessing.Parse;
             settings.XmlResolver = null;
-            XPathDocument doc = new XPathDocument(XmlReader.Create(new StreamReader(evf), settings));
+            settings.CloseInput = true;
+            XmlReader reader = XmlReader.Create(new StreamReader(evf), settings);
+            XPathDocument doc = new XPathDocument(reader);
+            reader.Close();
             XPathNavigator nav = doc.CreateNavigator();
             XPathExpression expr = nav.Compile("//*[local-name()='Event']");
             XPathNodeIterator iter = nav.Select(expr);
