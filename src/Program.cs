@@ -23,6 +23,7 @@ namespace WFMFormat
                 string name;
 
                 name = sr.ReadLine();
+                sr.Close();
                 // Only the first line is inspected. Input whose first line lacks "<Events>", or an
                 // empty file, is treated as a binary trace and converted with tracerpt.
                 if (name == null || !name.Contains("<Events>"))
@@ -46,11 +47,9 @@ namespace WFMFormat
                     }
                     else
                     {
-                        sr.Close();
                         return;
                     }
                 }
-                sr.Close();
             }
             else if (File.Exists("dumpfile.txt"))
             {
