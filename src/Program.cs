@@ -20,13 +20,11 @@ namespace WFMFormat
                 evf = args[0];
 
                 StreamReader sr = File.OpenText(evf);
-                string name;
-
-                name = sr.ReadLine();
+                string firstLine = sr.ReadLine();
                 sr.Close();
                 // Only the first line is inspected. Input whose first line lacks "<Events>", or an
                 // empty file, is treated as a binary trace and converted with tracerpt.
-                if (name == null || !name.Contains("<Events>"))
+                if (firstLine == null || !firstLine.Contains("<Events>"))
                 {
                     Process myProc = new Process();
 
