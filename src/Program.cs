@@ -227,7 +227,7 @@ namespace WFMFormat
             // checked digits is '0', the payload goes to the single-byte ASCII decoder; otherwise
             // it goes to the pairwise path below. Strings of ten characters or fewer always take
             // the pairwise path.
-            if (bstring.Length > 10 && bstring[bstring.Length - 9] != '0' && bstring[bstring.Length - 10] != '0' && !(bstring[bstring.Length - 5] == '0') & !(bstring[bstring.Length - 6] == '0'))
+            if (bstring.Length > 10 && bstring[bstring.Length - 9] != '0' && bstring[bstring.Length - 10] != '0' && bstring[bstring.Length - 5] != '0' && bstring[bstring.Length - 6] != '0')
             {
                 return PrintFromNonUnicodeByteString(bstring);
             }
