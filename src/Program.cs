@@ -235,11 +235,10 @@ namespace WFMFormat
             // Output is sized at half the hex length plus two. Zero bytes are skipped without
             // advancing di, so trailing unused slots decode as NUL characters.
             byte[] data = new byte[bstring.Length / 2 + 2];
-            int index = bstring.Length;
             int di = 0;
             // Reads two hex digits per step, so the length is expected to be even. An odd length
             // makes bstring[i + 1] read past the end and throw.
-            for (int i = 0; i < index; i += 2)
+            for (int i = 0; i < bstring.Length; i += 2)
             {
                 int binaryValue;
                 StringBuilder sb = new StringBuilder(2);
@@ -265,9 +264,8 @@ namespace WFMFormat
             // One slot per hex character plus one, so roughly half of the buffer stays zero and is
             // decoded as trailing NULs.
             byte[] data = new byte[bstring.Length + 1];
-            int index = bstring.Length;
             int di = 0;
-            for (int i = 0; i < index; i += 2)
+            for (int i = 0; i < bstring.Length; i += 2)
             {
                 int binaryValue;
                 StringBuilder sb = new StringBuilder(2);
