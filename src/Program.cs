@@ -82,7 +82,7 @@ namespace WFMFormat
             // Each run starts a fresh report, and everything after this appends to it.
             File.Delete("WFMTrace.txt");
 
-            File.AppendAllText("WFMTrace.txt", "WFM AT " + DateTime.Now.ToLocalTime().ToString() + "\r\n", Encoding.UTF8);
+            File.AppendAllText("WFMTrace.txt", "WFM AT " + DateTime.Now.ToString() + "\r\n", Encoding.UTF8);
 
             File.AppendAllText("WFMTrace.txt", "Time\t\t\t\tPID\tTID\tID\t" +
                                 "Level\tOpcode\tData\r\n", Encoding.UTF8);
